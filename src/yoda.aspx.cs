@@ -275,7 +275,7 @@ public partial class yoda : System.Web.UI.Page
 
 			aprParams.Add(new HelpersAutoprov.PhoneParams.AprParam(
 				"\\Response\\Validation\\ValidateStatus",
-				((int)HelpersAutoprov.Enums.ResponseValidateStatus.DeviceLicense).ToString()));
+				((int)validateStatus).ToString()));
 
 			if (createdAt.Year > 1899)
 			{
@@ -292,7 +292,7 @@ public partial class yoda : System.Web.UI.Page
 
 			aprParams.Add(new HelpersAutoprov.PhoneParams.AprParam(
 				"\\Response\\Validation\\ValidateStatus",
-				((int)HelpersAutoprov.Enums.ResponseValidateStatus.DeviceLicense).ToString()));
+				((int)validateStatus).ToString()));
 		}
 
 		if (!string.IsNullOrEmpty(jugglerLicenseKey) & logReason > 0)
@@ -378,7 +378,7 @@ public partial class yoda : System.Web.UI.Page
 	private byte[] GenarateAPR(ref string err, bool setSaltKeyInResponse, string saltKey, string aprParams)
 	{
 		int errOut = 0;
-		string pathToTemplate = @"c:\xwcg\Validation_template.apr";
+		string pathToTemplate = Server.MapPath("~/App_Data/Validation_template.apr");
 
 		string strTmpSalt = setSaltKeyInResponse ? saltKey : "";
 

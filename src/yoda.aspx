@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="false" CodeBehind="yoda.aspx.cs" Inherits="yoda" %>
