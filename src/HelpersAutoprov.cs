@@ -202,10 +202,13 @@ namespace HelpersAutoprov
 			Append(text);
 		}
 
+		private static readonly object fileLock = new object();
+
 		private static void Append(string text)
 		{
-			File.AppendAllText(Path.Combine(HttpRuntime.AppDomainAppPath, "App_Data", "autoprov.log"),
-				DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + text + Environment.NewLine);
+			lock (fileLock)
+				File.AppendAllText(Path.Combine(HttpRuntime.AppDomainAppPath, "App_Data", "autoprov.log"),
+					DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + text + Environment.NewLine);
 		}
 	}
 }

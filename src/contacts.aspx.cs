@@ -28,7 +28,10 @@ public partial class contacts : System.Web.UI.Page
 
 
 			if (xmlfile == null || xmlfile.Length == 0)
+			{
 				HTTP.ResponseBYTE("", "contacts.xml", HTTP.ResponseType.AttachmentBinary, null, false);
+				return;
+			}
 
 			HTTP.ResponseBYTE(xmlfile, "contacts.xml", HTTP.ResponseType.Download_KillSession, null, true);
 		}

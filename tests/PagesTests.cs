@@ -14,7 +14,7 @@ public class PagesTests
 	const string SaltKey = "7f3c2a9e41d84b06a5e1c8d2f09b6e73"; // src/Web.config's saltKey
 	const string DeviceLicense = @"\Response\Validation\ValidateStatus=1";
 	const string DemoMode = @"\Response\Validation\ValidateStatus=0";
-	static readonly HttpClient Http = new HttpClient();
+	static readonly HttpClient Http = new HttpClient(new HttpClientHandler { UseCookies = false });
 
 	static object Sql(string sql, params object[] args)
 	{
@@ -102,6 +102,9 @@ public class PagesTests
 		Assert.Contains(DemoMode, Validate("aid=unknown;tagstr=" + key + ";licid=PC1-a"));
 		string expired = Key("2020-01-01", "PC1-a");
 		Assert.Contains(DemoMode, Validate(Query(expired, "PC1-a")));
+		// twenty phones at once, each logging FORCE-DEMO to App_Data/autoprov.log
+		Assert.All(Enumerable.Range(0, 100).AsParallel().WithDegreeOfParallelism(20).Select(i => Validate(Query(expired, "PC" + i))),
+			apr => Assert.Contains(DemoMode, apr));
 	}
 
 	[Fact]
