@@ -136,7 +136,7 @@ public partial class yoda : System.Web.UI.Page
 
 		if (string.IsNullOrEmpty(Request.Url.Query))
 		{
-			Response403();
+			Response401();
 			return;
 		}
 
@@ -368,7 +368,7 @@ public partial class yoda : System.Web.UI.Page
 		HTTP.ResponseBYTE(BufK, "yoda.apr", HTTP.ResponseType.Download);
 	}
 
-	private void Response403()
+	private void Response401()
 	{
 		Response.StatusCode = 401;
 		Response.Write("<!DOCTYPE html><html xmlns=\"http://www.w3.org/1999/xhtml\"><body></body></html>");
