@@ -323,7 +323,7 @@ public partial class yoda : System.Web.UI.Page
 		string strAprParams = HelpersAutoprov.PhoneParams.SerializeAprParams(aprParams);
 
 		string err = "";
-		byte[] BufK = GenarateAPR(ref err, qs.SetSaltKeyInResponse, qs.SaltKey, strAprParams);
+		byte[] BufK = GenerateAPR(ref err, qs.SetSaltKeyInResponse, qs.SaltKey, strAprParams);
 
 		if (qs.SchemeGUID != "")
 		{
@@ -363,7 +363,7 @@ public partial class yoda : System.Web.UI.Page
 		string strAprParams = HelpersAutoprov.PhoneParams.SerializeAprParams(aprParams);
 
 		string err = "";
-		byte[] BufK = GenarateAPR(ref err, setSaltKeyInResponse, saltKey, strAprParams);
+		byte[] BufK = GenerateAPR(ref err, setSaltKeyInResponse, saltKey, strAprParams);
 
 		HTTP.ResponseBYTE(BufK, "yoda.apr", HTTP.ResponseType.Download);
 	}
@@ -375,7 +375,7 @@ public partial class yoda : System.Web.UI.Page
 		Response.End();
 	}
 
-	private byte[] GenarateAPR(ref string err, bool setSaltKeyInResponse, string saltKey, string aprParams)
+	private byte[] GenerateAPR(ref string err, bool setSaltKeyInResponse, string saltKey, string aprParams)
 	{
 		int errOut = 0;
 		string pathToTemplate = Server.MapPath("~/App_Data/Validation_template.apr");
