@@ -382,7 +382,6 @@ public partial class yoda : System.Web.UI.Page
 
 		string strTmpSalt = setSaltKeyInResponse ? saltKey : "";
 
-		byte[] ret = HelpersAutoprov.HelpersNinjaTools.GenerateKeyBuffer(ref err, ref errOut, pathToTemplate, aprParams, strTmpSalt);
-		return ret;
+		return HelpersAutoprov.HelpersNinjaTools.GenerateKeyBuffer(ref err, ref errOut, pathToTemplate, aprParams, strTmpSalt);
 	}
 }
