@@ -295,7 +295,7 @@ public partial class yoda : System.Web.UI.Page
 				((int)validateStatus).ToString()));
 		}
 
-		if (!string.IsNullOrEmpty(jugglerLicenseKey) & logReason > 0)
+		if (!string.IsNullOrEmpty(jugglerLicenseKey) & logReason > Enums.RegUnregReason.undefined)
 		{
 			Queries2.NinjaLicensing.AddLicenseLog(jugglerLicenseKey, qs.LICID, qs.VersionID,
 				HelpersAutoprov.Enums.PhoneStatus.Unregistered, logReason);
@@ -306,7 +306,7 @@ public partial class yoda : System.Web.UI.Page
 			}
 		}
 
-		if (errorRespTypeDemo > 0)
+		if (errorRespTypeDemo > ErrorTypes.NoError)
 		{
 			var sb = new System.Text.StringBuilder();
 			sb.AppendLine("");
